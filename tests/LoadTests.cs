@@ -20,7 +20,7 @@ public class LoadTests
         Assert.Equal(15f, Plugin.WitnessRadius.Value);
         Assert.Equal(20f, Plugin.BodyWatchSeconds.Value);
         Assert.True(Plugin.EatingEffects.Value);
-        Assert.Contains("ManeaterCandy loaded.", World.Log);
+        Assert.Contains("ManeaterCandy loaded.", World.LoadLog);
 
         var patched = new (Type, string)[]
         {

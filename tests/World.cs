@@ -17,6 +17,7 @@ internal static class World
     private static (object Entry, PropertyInfo Value, object Loaded)[] settings;
 
     public static string Log => Output.ToString();
+    public static string LoadLog { get; private set; }
 
     // Loads the plugin once, as the loader does, from a cfg file that sets FoodItems; then each
     // test starts on an empty world with the settings as loaded and a new local game.
@@ -29,6 +30,7 @@ internal static class World
             File.WriteAllText("BepInEx/config/ManeaterCandy.cfg", "[General]\n# The baby eats these.\nFoodItems = Candy, Rubber Ducky\n");
             Console.SetOut(Output);
             Scene.LoadPlugin();
+            LoadLog = Log;
             settings = typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
                 .Where(f => f.FieldType.Name.StartsWith("ConfigEntry"))
                 .Select(f => f.GetValue(null))
