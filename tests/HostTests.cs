@@ -58,13 +58,8 @@ public class HostTests
     public void Tip_ReadsFeedBabyWithFoodAimedAtTheBaby()
     {
         var s = World.New();
-        s.Give(" rubber DUCKY");
-        Time.Frame(0.1f);
-        Assert.Equal("Feed baby : [E]", s.Player.cursorTip.text);
-
-        s.Give("Shovel");
-        Time.Frame(0.1f);
-        Assert.Equal("Grab : [E]", s.Player.cursorTip.text);
+        Assert.Equal("Feed baby : [E]", World.TipHolding(s, " rubber DUCKY"));
+        Assert.Equal("Grab : [E]", World.TipHolding(s, "Shovel"));
     }
 
     [Fact]

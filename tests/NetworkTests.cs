@@ -149,12 +149,8 @@ public class NetworkTests
         s.Network.StartClient();
         s.Player.ConnectClientToPlayerObject();
         Assert.Contains("Using the host's food list: Shovel", World.Log);
-        s.Give("Candy");
-        Time.Frame(0.1f);
-        Assert.Equal("Grab : [E]", s.Player.cursorTip.text);
-        s.Give("Shovel");
-        Time.Frame(0.1f);
-        Assert.Equal("Feed baby : [E]", s.Player.cursorTip.text);
+        Assert.Equal("Grab : [E]", World.TipHolding(s, "Candy"));
+        Assert.Equal("Feed baby : [E]", World.TipHolding(s, "Shovel"));
         s.Player.BeginGrabObject();
         Assert.Single(requests);
 
@@ -163,7 +159,7 @@ public class NetworkTests
         s.Network.Shutdown();
         s.Network.StartClient();
         s.Player.ConnectClientToPlayerObject();
-        Time.Frame(0.1f);
-        Assert.Equal("Grab : [E]", s.Player.cursorTip.text);
+        Assert.Equal("Grab : [E]", World.TipHolding(s, "Shovel"));
+        Assert.Equal("Feed baby : [E]", World.TipHolding(s, "Candy"));
     }
 }

@@ -79,5 +79,13 @@ internal static class World
         }
     }
 
+    // The cursor tip after a frame with a new item of that name in the local player's hand.
+    public static string TipHolding(Scene s, string itemName)
+    {
+        s.Give(itemName);
+        Time.Frame(0.1f);
+        return s.Player.cursorTip.text;
+    }
+
     public static T Field<T>(object target, string name) => HarmonyLib.Traverse.Create(target).Field(name).GetValue<T>();
 }
