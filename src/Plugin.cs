@@ -201,7 +201,7 @@ namespace ManeaterCandy
         {
             // __0 is the stun flag. Only stunning it (true) ends the calm, and it scares the baby
             // from its own position.
-            if (!__0 || !(__instance is CaveDwellerAI baby) || States.TryGetValue(baby, out var s) == false || !s.Active)
+            if (!__0 || !(__instance is CaveDwellerAI baby) || !States.TryGetValue(baby, out var s) || !s.Active)
             {
                 return;
             }
@@ -663,7 +663,7 @@ namespace ManeaterCandy
                 // The eat count is only ever raised here, and only when EatingEffects is on.
                 int eaten = t.Field("scrapEaten").GetValue<int>() + 1;
                 t.Field("scrapEaten").SetValue(eaten);
-                t.Field("timeSinceBiting").SetValue((float)Time.realtimeSinceStartup);
+                t.Field("timeSinceBiting").SetValue(Time.realtimeSinceStartup);
 
                 if (baby.babyCreatureAnimator != null)
                 {
@@ -704,7 +704,7 @@ namespace ManeaterCandy
                 return;
             }
 
-            float now = (float)Time.realtimeSinceStartup;
+            float now = Time.realtimeSinceStartup;
             var t = Traverse.Create(baby);
             t.Field("currentActivityTimer").SetValue(now);
             t.Field("fallOverWhileSittingChanceInterval").SetValue(now);
@@ -793,7 +793,7 @@ namespace ManeaterCandy
 
             // Push the next idle behaviour check away from "now" so the baby goes
             // back to sitting around rather than giving up immediately.
-            Traverse.Create(baby).Field("currentActivityTimer").SetValue((float)Time.realtimeSinceStartup);
+            Traverse.Create(baby).Field("currentActivityTimer").SetValue(Time.realtimeSinceStartup);
         }
 
         // Scared by something: end the calm, then let the game scare it.
