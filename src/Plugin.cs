@@ -214,7 +214,7 @@ namespace ManeaterCandy
             // Client 0 is the host in Netcode. Handing the baby to the host is always allowed,
             // which StartCalm relies on; any other change is refused while the baby is calm and
             // not held.
-            return !(__instance is CaveDwellerAI baby) || __0 == 0 || baby.holdingBaby || !IsCalm(baby);
+            return !(__instance is CaveDwellerAI baby) || __0 == NetworkManager.ServerClientId || baby.holdingBaby || !IsCalm(baby);
         }
 
         internal static bool BeginGrabPrefix(PlayerControllerB __instance)
@@ -265,7 +265,7 @@ namespace ManeaterCandy
                 }
                 else
                 {
-                    SendNamed(RequestMsg, 0, babyId, itemId);
+                    SendNamed(RequestMsg, NetworkManager.ServerClientId, babyId, itemId);
                 }
                 // Skipping the original grab keeps E from picking the baby up when it feeds it.
                 return false;
@@ -364,7 +364,7 @@ namespace ManeaterCandy
             {
                 // The client asks the host for its food list. Until the answer arrives, IsFood
                 // uses the local config.
-                SendNamed(SettingsRequestMsg, 0, 0, 0);
+                SendNamed(SettingsRequestMsg, NetworkManager.ServerClientId, 0, 0);
             }
         }
 
@@ -629,7 +629,7 @@ namespace ManeaterCandy
             {
                 if (!baby.IsOwner)
                 {
-                    baby.ChangeOwnershipOfEnemy(0);
+                    baby.ChangeOwnershipOfEnemy(NetworkManager.ServerClientId);
                 }
             }
             catch (Exception e)

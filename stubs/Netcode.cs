@@ -28,7 +28,9 @@ namespace Unity.Netcode
         public NetworkSpawnManager SpawnManager { get; private set; }
 
         // The host is client 0.
-        public void StartHost() => Begin(0, true);
+        public const ulong ServerClientId = 0;
+
+        public void StartHost() => Begin(ServerClientId, true);
 
         public void StartClient()
         {
